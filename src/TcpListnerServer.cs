@@ -279,19 +279,23 @@ namespace melbevio
 
 
             Stream netstream = currentclient.GetStream();
+            globalstream = netstream;
             byte[] temp = new byte[currentclient.ReceiveBufferSize];
 
             try
             {
                 while (true)
                 {
-                    netstream.Read(temp, 0, currentclient.ReceiveBufferSize);
+                    if ((numberOfBytesRead = netstream.Read(temp, 0, currentclient.ReceiveBufferSize)) == 0)
+                    {
+                        break;
+                    }
 
                     string data = Encoding.ASCII.GetString(temp);
 
                     if ((data.Contains("AUTH")))
                     {
-                        cut_nulls(data, true);
+                        data = cut_nulls(data, true);
                         Console.WriteLine("[GothicIIserver] AuthChallenge: " + data);
                         Console.WriteLine("Packetlength: " + data.Length);
                         byte[] authokstream = Encoding.ASCII.GetBytes(SMSG_AUTH_OK);
@@ -302,7 +306,7 @@ namespace melbevio
                     }
                     else
                     {
-                        cut_nulls(data, true);
+                        data = cut_nulls(data, true);
 
                         if (!(data.Contains("MOVE")))
                         {
