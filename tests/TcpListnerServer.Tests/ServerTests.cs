@@ -46,6 +46,12 @@ namespace melbevio.Tests
             tcp.GetStream().Write(padded, 0, padded.Length);
         }
 
+        public string Ask(string packet)
+        {
+            Send(packet);
+            return Receive();
+        }
+
         public string Receive()
         {
             byte[] reply = new byte[4096];
@@ -167,10 +173,8 @@ namespace melbevio.Tests
             {
                 Client a = server.Connect();
                 Client b = server.Connect();
-                a.Send("AUTH alice");
-                Assert.Equal("AUTH OK", a.Receive());
-                b.Send("AUTH bob");
-                Assert.Equal("AUTH OK", b.Receive());
+                Assert.Equal("AUTH OK", a.Ask("AUTH alice"));
+                Assert.Equal("AUTH OK", b.Ask("AUTH bob"));
                 server.Command("info");
                 Assert.Equal("Authed Players: 2", server.Line("Authed Players"));
             }
@@ -183,10 +187,8 @@ namespace melbevio.Tests
             {
                 Client a = server.Connect();
                 Client b = server.Connect();
-                a.Send(Alice);
-                Assert.Equal("ID 1", a.Receive());
-                b.Send(Bob);
-                Assert.Equal("ID 2", b.Receive());
+                Assert.Equal("ID 1", a.Ask(Alice));
+                Assert.Equal("ID 2", b.Ask(Bob));
                 server.Command("playerinfo");
                 AssertLines(server, "alice", "X: 1.5 Y: 2 Z: 3", "Healthpoint: 100", "Manapoint: 50");
                 server.Command("pinfo2");
@@ -201,22 +203,17 @@ namespace melbevio.Tests
             {
                 Client a = server.Connect();
                 Client b = server.Connect();
-                a.Send(Alice);
-                Assert.Equal("ID 1", a.Receive());
+                Assert.Equal("ID 1", a.Ask(Alice));
                 a.Send("MOVE 1 7 8 9 3500 1500 12 22 0 190 0.1 0.2 0.3 0.4 0.5 0.6 1 ");
                 server.Line("Player1  Have so much health!");
                 server.Line("Player1 is real source of mana!");
                 // player 1 alone: no SMOVE comes before this answer
-                a.Send("AUTH alice");
-                Assert.Equal("AUTH OK", a.Receive());
+                Assert.Equal("AUTH OK", a.Ask("AUTH alice"));
 
-                b.Send(Bob);
-                Assert.Equal("ID 2", b.Receive());
-                b.Send("MOVE 2 4 5 6 150 60 11 21 26 170 1 2 3 4 5 6 1 ");
-                Assert.Equal("SMOVE 7 8 9 170 1500 12 22 150 0.1 0.3 0.2 0.4 0.5 0.6 1 ", b.Receive());
+                Assert.Equal("ID 2", b.Ask(Bob));
+                Assert.Equal("SMOVE 7 8 9 170 1500 12 22 150 0.1 0.3 0.2 0.4 0.5 0.6 1 ", b.Ask("MOVE 2 4 5 6 150 60 11 21 26 170 1 2 3 4 5 6 1 "));
                 // player 2 is dead (26): player 1's own health, 99, is not taken
-                a.Send("MOVE 1 7 8 9 99 40 12 22 0 140 0.1 0.2 0.3 0.4 0.5 0.6 1 ");
-                Assert.Equal("SMOVE 4 5 6 140 60 11 21 170 1 3 2 4 5 6 1 ", a.Receive());
+                Assert.Equal("SMOVE 4 5 6 140 60 11 21 170 1 3 2 4 5 6 1 ", a.Ask("MOVE 1 7 8 9 99 40 12 22 0 140 0.1 0.2 0.3 0.4 0.5 0.6 1 "));
             }
         }
 
@@ -226,12 +223,10 @@ namespace melbevio.Tests
             using (Server server = new Server())
             {
                 Client a = server.Connect();
-                a.Send("AUTH alice");
-                Assert.Equal("AUTH OK", a.Receive());
+                Assert.Equal("AUTH OK", a.Ask("AUTH alice"));
                 Assert.EndsWith("AuthChallenge: AUTH alice", server.Line("AuthChallenge: "));
                 Assert.Equal("Packetlength: 10", server.Line("Packetlength: "));
-                a.Send(Alice);
-                Assert.Equal("ID 1", a.Receive());
+                Assert.Equal("ID 1", a.Ask(Alice));
                 Assert.EndsWith("Got data: " + Alice, server.Line("Got data: "));
                 Assert.Equal("Packetlength: " + Alice.Length, server.Line("Packetlength: "));
             }
@@ -247,8 +242,7 @@ namespace melbevio.Tests
                 server.Line("^ERROR: handlecommunication() exception!");
                 Assert.Equal(0, a.tcp.Available);
                 Client b = server.Connect();
-                b.Send("AUTH bob");
-                Assert.Equal("AUTH OK", b.Receive());
+                Assert.Equal("AUTH OK", b.Ask("AUTH bob"));
             }
         }
 
@@ -258,16 +252,12 @@ namespace melbevio.Tests
             using (Server server = new Server())
             {
                 Client a = server.Connect();
-                a.Send("AUTH alice");
-                Assert.Equal("AUTH OK", a.Receive());
-                a.Send(Alice);
-                Assert.Equal("ID 1", a.Receive());
+                Assert.Equal("AUTH OK", a.Ask("AUTH alice"));
+                Assert.Equal("ID 1", a.Ask(Alice));
                 a.tcp.Close();
                 Client b = server.Connect();
-                b.Send("AUTH bob");
-                Assert.Equal("AUTH OK", b.Receive());
-                b.Send(Bob);
-                Assert.Equal("ID 2", b.Receive());
+                Assert.Equal("AUTH OK", b.Ask("AUTH bob"));
+                Assert.Equal("ID 2", b.Ask(Bob));
                 server.Command("info");
                 Assert.Equal("Authed Players: 2", server.Line("Authed Players"));
             }
@@ -279,16 +269,13 @@ namespace melbevio.Tests
             using (Server server = new Server())
             {
                 Client a = server.Connect();
-                a.Send("AUTH alice");
-                Assert.Equal("AUTH OK", a.Receive());
-                a.Send(Alice);
-                Assert.Equal("ID 1", a.Receive());
+                Assert.Equal("AUTH OK", a.Ask("AUTH alice"));
+                Assert.Equal("ID 1", a.Ask(Alice));
                 server.Command("kickall");
                 server.Line("Kicking...");
                 server.Command("info");
                 Assert.Equal("Authed Players: 0", server.Line("Authed Players"));
-                a.Send(Bob);
-                Assert.Equal("ID 1", a.Receive());
+                Assert.Equal("ID 1", a.Ask(Bob));
             }
         }
 
@@ -298,11 +285,9 @@ namespace melbevio.Tests
             using (Server server = new Server())
             {
                 Client a = server.Connect();
-                a.Send("AUTH alice");
-                Assert.Equal("AUTH OK", a.Receive());
+                Assert.Equal("AUTH OK", a.Ask("AUTH alice"));
                 Client b = server.Connect();
-                b.Send("AUTH bob");
-                Assert.Equal("AUTH OK", b.Receive());
+                Assert.Equal("AUTH OK", b.Ask("AUTH bob"));
                 server.Command("sendtest");
                 Assert.Equal("TEST", b.Receive());
                 server.Command("info");
