@@ -124,8 +124,15 @@ namespace melbevio
                     }
                     else if (s == "sendtest")
                     {
-                        globalstream.Write(Encoding.ASCII.GetBytes("TEST"), 0, 4);
-                        Console.WriteLine("[GothicIIsever] Testpack sent!");
+                        try
+                        {
+                            globalstream.Write(Encoding.ASCII.GetBytes("TEST"), 0, 4);
+                            Console.WriteLine("[GothicIIsever] Testpack sent!");
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine(ex.Message);
+                        }
                     }
                     else if (((s == "pinfo") || (s == "playerinfo")))
                     {
@@ -260,6 +267,7 @@ namespace melbevio
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                listener.Stop();
                 handleconnections();
             }
         }
@@ -292,6 +300,7 @@ namespace melbevio
                     }
 
                     string data = Encoding.ASCII.GetString(temp);
+                    Array.Clear(temp, 0, temp.Length);
 
                     if ((data.Contains("AUTH")))
                     {
@@ -355,7 +364,7 @@ namespace melbevio
                             }
                             Console.WriteLine("@ Position: " + newplayer.x + " " + newplayer.y + " " + newplayer.z);
 
-                            netstream.Write(Encoding.ASCII.GetBytes("ID " + newplayer.instance), 0, 4);
+                            netstream.Write(Encoding.ASCII.GetBytes("ID " + newplayer.instance), 0, ("ID " + newplayer.instance).Length);
 
                             Console.WriteLine("Gave player id.... --> " + newplayer.instance);
                         }
@@ -468,11 +477,13 @@ namespace melbevio
 
                 }
 
+                currentclient.Close();
             }
 
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                currentclient.Close();
                 Console.WriteLine("^ERROR: handlecommunication() exception! Thread [" + Thread.CurrentThread.ManagedThreadId + "] aborted.");
                 Thread.CurrentThread.Abort();
                 handleconnections();

@@ -229,6 +229,10 @@ namespace melbevio.Tests
                 Assert.Equal("ID 1", a.Ask(Alice));
                 Assert.EndsWith("Got data: " + Alice, server.Line("Got data: "));
                 Assert.Equal("Packetlength: " + Alice.Length, server.Line("Packetlength: "));
+                // a shorter packet without padding: nothing of the earlier one is left in it
+                a.tcp.GetStream().Write(Encoding.ASCII.GetBytes("AUTH bob"), 0, 8);
+                Assert.Equal("AUTH OK", a.Receive());
+                Assert.EndsWith("AuthChallenge: AUTH bob", server.Line("AuthChallenge: "));
             }
         }
 
@@ -241,6 +245,7 @@ namespace melbevio.Tests
                 a.Send("MOVE 1 abc");
                 server.Line("^ERROR: handlecommunication() exception!");
                 Assert.Equal(0, a.tcp.Available);
+                Assert.Equal("", a.Receive());
                 Client b = server.Connect();
                 Assert.Equal("AUTH OK", b.Ask("AUTH bob"));
             }
@@ -284,6 +289,8 @@ namespace melbevio.Tests
         {
             using (Server server = new Server())
             {
+                // no client yet: the console goes on
+                server.Command("sendtest");
                 Client a = server.Connect();
                 Assert.Equal("AUTH OK", a.Ask("AUTH alice"));
                 Client b = server.Connect();
