@@ -134,7 +134,7 @@ namespace melbevio
                             Console.WriteLine(ex.Message);
                         }
                     }
-                    else if (((s == "pinfo") || (s == "playerinfo")))
+                    else if (s == "pinfo" || s == "playerinfo")
                     {
                         Console.WriteLine(player1.name);
                         Console.WriteLine("X: " + player1.x + " Y: " + player1.y + " Z: " + player1.z);
@@ -143,7 +143,7 @@ namespace melbevio
                         Console.WriteLine("Strength/Siła: " + player1.strength);
                         Console.WriteLine("Dexterity/Zręczność: " + player1.dexterity);
                     }
-                    else if (((s == "pinfo2") || (s == "playerinfo2")))
+                    else if (s == "pinfo2" || s == "playerinfo2")
                     {
                         Console.WriteLine(player2.name);
                         Console.WriteLine("X: " + player2.x + " Y: " + player2.y + " Z: " + player2.z);
@@ -225,7 +225,7 @@ namespace melbevio
 
             }
 
-            if ((cut))
+            if (cut)
             {
                 clientdata = clientdata.Remove(clientdata.IndexOf(Strings.Chr(0)), clientdata.Length - clientdata.IndexOf(Strings.Chr(0)));
 
@@ -302,7 +302,7 @@ namespace melbevio
                     string data = Encoding.ASCII.GetString(temp);
                     Array.Clear(temp, 0, temp.Length);
 
-                    if ((data.Contains("AUTH")))
+                    if (data.Contains("AUTH"))
                     {
                         data = cut_nulls(data, true);
                         Console.WriteLine("[GothicIIserver] AuthChallenge: " + data);
@@ -317,7 +317,7 @@ namespace melbevio
                     {
                         data = cut_nulls(data, true);
 
-                        if (!(data.Contains("MOVE")))
+                        if (!data.Contains("MOVE"))
                         {
                             Console.WriteLine("[GothicIIserver] Got data: " + data);
                             Console.WriteLine("Packetlength: " + data.Length);
@@ -326,7 +326,7 @@ namespace melbevio
 
 
 
-                        if ((data.Contains("CREATEPLAYER")))
+                        if (data.Contains("CREATEPLAYER"))
                         {
                             splitarray = data.Split(' ');
                             Console.WriteLine("[GothicIIserver] Creating new player...");
@@ -353,7 +353,7 @@ namespace melbevio
                             newplayer.uhp = newplayer.health;
                             newplayer.bodystate = 0;
 
-                            if ((player_instance == 1))
+                            if (player_instance == 1)
                             {
                                 player1 = newplayer;
                             }
@@ -368,7 +368,7 @@ namespace melbevio
 
                             Console.WriteLine("Gave player id.... --> " + newplayer.instance);
                         }
-                        else if ((data.Contains("MOVE")))
+                        else if (data.Contains("MOVE"))
                         {
                             string[] updatepacket = data.Split(' ');
 
@@ -416,7 +416,7 @@ namespace melbevio
                                 }
 
 
-                                if ((p2connected == true))
+                                if (p2connected)
                                 {
                                     SMSG_C2_MOVE = "SMOVE " + player2.x + " " + player2.y + " " + player2.z + " " + player2.health + " " + player2.mana + " " + player2.strength + " " + player2.dexterity + " " + player1.health + " " + player2.xrot + " " + player2.yrot + " " + player2.zrot + " " + player2.nxrot + " " + player2.nyrot + " " + player2.nzrot + " " + player2.fight_pos + " ";
                                     netstream.Write(Encoding.ASCII.GetBytes(SMSG_C2_MOVE), 0, SMSG_C2_MOVE.Length);
