@@ -109,7 +109,7 @@ namespace melbevio
                 while (true)
                 {
                     string s = Console.ReadLine();
-                    System.Threading.Thread.Sleep(500);
+                    Thread.Sleep(500);
                     Console.WriteLine("[GothicIIserver] Handling input...");
 
                     if (s == "info")
@@ -171,7 +171,7 @@ namespace melbevio
                     {
                         Console.WriteLine("Int - " + sizeof(int));
                         Console.WriteLine("Short int - " + sizeof(short));
-                        Console.WriteLine("Byte - " + 1);
+                        Console.WriteLine("Byte - " + sizeof(byte));
                     }
                     else if (s == "sponsors")
                     {
@@ -256,8 +256,7 @@ namespace melbevio
                 while (true)
                 {
 
-                    TcpClient currentclient = new TcpClient();
-                    currentclient = listener.AcceptTcpClient();
+                    TcpClient currentclient = listener.AcceptTcpClient();
                     Console.WriteLine("[GohicIIServer] Got Connection...");
                     Thread client = new Thread(handleclientcommunication);
                     client.Start(currentclient);
@@ -272,9 +271,9 @@ namespace melbevio
             }
         }
 
-        public IPEndPoint endpoint = default(IPEndPoint);
+        public IPEndPoint endpoint = null;
         public int numberOfBytesRead = 0;
-        public Stream globalstream = default(Stream);
+        public Stream globalstream = null;
 
         public string[] splitarray;
 
