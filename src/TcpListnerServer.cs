@@ -258,9 +258,9 @@ namespace melbevio
 
                     TcpClient currentclient = listener.AcceptTcpClient();
                     Console.WriteLine("[GohicIIServer] Got Connection...");
-                    Thread client = new Thread(handleclientcommunication);
-                    client.Start(currentclient);
-                    Console.WriteLine("New ClientThread: " + client.ManagedThreadId);
+                    Thread clientthread = new Thread(handleclientcommunication);
+                    clientthread.Start(currentclient);
+                    Console.WriteLine("New ClientThread: " + clientthread.ManagedThreadId);
                 }
             }
             catch (Exception ex)
@@ -287,19 +287,19 @@ namespace melbevio
 
             Stream netstream = currentclient.GetStream();
             globalstream = netstream;
-            byte[] temp = new byte[currentclient.ReceiveBufferSize];
+            byte[] buffer = new byte[currentclient.ReceiveBufferSize];
 
             try
             {
                 while (true)
                 {
-                    if ((numberOfBytesRead = netstream.Read(temp, 0, currentclient.ReceiveBufferSize)) == 0)
+                    if ((numberOfBytesRead = netstream.Read(buffer, 0, currentclient.ReceiveBufferSize)) == 0)
                     {
                         break;
                     }
 
-                    string data = Encoding.ASCII.GetString(temp);
-                    Array.Clear(temp, 0, temp.Length);
+                    string data = Encoding.ASCII.GetString(buffer);
+                    Array.Clear(buffer, 0, buffer.Length);
 
                     if (data.Contains("AUTH"))
                     {
